@@ -1,0 +1,143 @@
+using System.Collections.Generic;
+
+namespace Utilities
+{
+  [Eagle._Attributes.ObjectIdAttribute("a9faf2b6-b6be-4208-8741-b33a420e6534")]
+  internal static class DictionaryHelper<T0, T1>
+  {
+    public static bool GetKeys(
+      Dictionary<T0, T1> dictionary,
+      out List<T0> keys,
+      ref Eagle._Components.Public.Result error)
+    {
+      if (dictionary == null)
+      {
+        keys = null;
+        error = t.lc(g.ha(2243));
+        return f.gy(796) != 0;
+      }
+      Dictionary<T0, T1>.KeyCollection keyCollection = dictionary.Keys;
+      if (keyCollection == null)
+      {
+        keys = null;
+        error = t.lc(g.ha(2280));
+        return f.gy(800) != 0;
+      }
+      // Pre-sizing to Count avoids regrowth, and the list is a copy, so later changes to the
+      // dictionary do not affect it.
+      keys = new List<T0>(keyCollection.Count);
+      keys.AddRange(keyCollection);
+      return f.gy(804) != 0;
+    }
+
+    public static bool GetValue(
+      Dictionary<T0, T1> dictionary,
+      T0 key,
+      out T1 value,
+      ref Eagle._Components.Public.Result error)
+    {
+      if (dictionary == null)
+      {
+        value = default(T1);
+        error = t.lc(g.ha(2243));
+        return f.gy(808) != 0;
+      }
+      // The cast lets an unconstrained T0 be null-checked; Dictionary throws on a null key, so it
+      // is rejected here first.
+      if ((object) key == null)
+      {
+        value = default(T1);
+        error = t.lc(g.ha(2357));
+        return f.gy(812) != 0;
+      }
+      // TryGetValue sets value to default(T1) when the key is absent, so value is assigned on
+      // every path.
+      if (dictionary.TryGetValue(key, out value))
+        return f.gy(816) != 0;
+      error = t.lc(g.ha(2380));
+      return f.gy(820) != 0;
+    }
+
+    public static bool SetValue(
+      Dictionary<T0, T1> dictionary,
+      T0 key,
+      T1 value,
+      bool addOnly,
+      ref bool added,
+      ref Eagle._Components.Public.Result error)
+    {
+      if (dictionary == null)
+      {
+        error = t.lc(g.ha(2243));
+        return f.gy(824) != 0;
+      }
+      if ((object) key == null)
+      {
+        error = t.lc(g.ha(2357));
+        return f.gy(828) != 0;
+      }
+      // Add throws on a duplicate key, so existence is checked once up front.
+      bool exists = dictionary.ContainsKey(key);
+      if (addOnly)
+      {
+        // An existing key leaves both the entry and added unchanged.
+        if (exists)
+          error = t.lc(g.ha(2411));
+        else
+        {
+          dictionary.Add(key, value);
+          added = f.gy(832) != 0;
+        }
+        return (exists ? 1 : 0) == f.gy(836);
+      }
+      if (exists)
+      {
+        dictionary[key] = value;
+        added = f.gy(840) != 0;
+      }
+      else
+      {
+        dictionary.Add(key, value);
+        added = f.gy(844) != 0;
+      }
+      return f.gy(848) != 0;
+    }
+
+    public static bool RemoveKey(
+      Dictionary<T0, T1> dictionary,
+      T0 key,
+      ref Eagle._Components.Public.Result error)
+    {
+      if (dictionary == null)
+      {
+        error = t.lc(g.ha(2243));
+        return f.gy(852) != 0;
+      }
+      if ((object) key == null)
+      {
+        error = t.lc(g.ha(2357));
+        return f.gy(856) != 0;
+      }
+      if (dictionary.Remove(key))
+        return f.gy(860) != 0;
+      error = t.lc(g.ha(2380));
+      return f.gy(864) != 0;
+    }
+
+    public static bool ClearAll(
+      Dictionary<T0, T1> dictionary,
+      ref int count,
+      ref Eagle._Components.Public.Result error)
+    {
+      if (dictionary == null)
+      {
+        error = t.lc(g.ha(2243));
+        return f.gy(868) != 0;
+      }
+      // Read before Clear, which resets Count to zero; an empty table yields 0.
+      count = dictionary.Count;
+      dictionary.Clear();
+      return f.gy(872) != 0;
+    }
+  }
+}
