@@ -1,0 +1,11 @@
+using System;
+
+namespace Eagle._Attributes
+{
+  public sealed class ObjectIdAttribute : Attribute
+  {
+    public ObjectIdAttribute(string value)
+    {
+    }
+  }
+}
