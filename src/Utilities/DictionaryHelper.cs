@@ -3,11 +3,11 @@ using System.Collections.Generic;
 namespace Utilities
 {
   [Eagle._Attributes.ObjectIdAttribute("a9faf2b6-b6be-4208-8741-b33a420e6534")]
-  internal static class DictionaryHelper<T0, T1>
+  internal static class DictionaryHelper<TKey, TValue>
   {
     public static bool GetKeys(
-      Dictionary<T0, T1> dictionary,
-      out List<T0> keys,
+      Dictionary<TKey, TValue> dictionary,
+      out List<TKey> keys,
       ref Eagle._Components.Public.Result error)
     {
       if (dictionary == null)
@@ -16,7 +16,7 @@ namespace Utilities
         error = t.lc(g.ha(2243));
         return f.gy(796) != 0;
       }
-      Dictionary<T0, T1>.KeyCollection keyCollection = dictionary.Keys;
+      Dictionary<TKey, TValue>.KeyCollection keyCollection = dictionary.Keys;
       if (keyCollection == null)
       {
         keys = null;
@@ -25,32 +25,32 @@ namespace Utilities
       }
       // Pre-sizing to Count avoids regrowth, and the list is a copy, so later changes to the
       // dictionary do not affect it.
-      keys = new List<T0>(keyCollection.Count);
+      keys = new List<TKey>(keyCollection.Count);
       keys.AddRange(keyCollection);
       return f.gy(804) != 0;
     }
 
     public static bool GetValue(
-      Dictionary<T0, T1> dictionary,
-      T0 key,
-      out T1 value,
+      Dictionary<TKey, TValue> dictionary,
+      TKey key,
+      out TValue value,
       ref Eagle._Components.Public.Result error)
     {
       if (dictionary == null)
       {
-        value = default(T1);
+        value = default(TValue);
         error = t.lc(g.ha(2243));
         return f.gy(808) != 0;
       }
-      // The cast lets an unconstrained T0 be null-checked; Dictionary throws on a null key, so it
+      // The cast lets an unconstrained TKey be null-checked; Dictionary throws on a null key, so it
       // is rejected here first.
       if ((object) key == null)
       {
-        value = default(T1);
+        value = default(TValue);
         error = t.lc(g.ha(2357));
         return f.gy(812) != 0;
       }
-      // TryGetValue sets value to default(T1) when the key is absent, so value is assigned on
+      // TryGetValue sets value to default(TValue) when the key is absent, so value is assigned on
       // every path.
       if (dictionary.TryGetValue(key, out value))
         return f.gy(816) != 0;
@@ -59,9 +59,9 @@ namespace Utilities
     }
 
     public static bool SetValue(
-      Dictionary<T0, T1> dictionary,
-      T0 key,
-      T1 value,
+      Dictionary<TKey, TValue> dictionary,
+      TKey key,
+      TValue value,
       bool addOnly,
       ref bool added,
       ref Eagle._Components.Public.Result error)
@@ -104,8 +104,8 @@ namespace Utilities
     }
 
     public static bool RemoveKey(
-      Dictionary<T0, T1> dictionary,
-      T0 key,
+      Dictionary<TKey, TValue> dictionary,
+      TKey key,
       ref Eagle._Components.Public.Result error)
     {
       if (dictionary == null)
@@ -125,7 +125,7 @@ namespace Utilities
     }
 
     public static bool ClearAll(
-      Dictionary<T0, T1> dictionary,
+      Dictionary<TKey, TValue> dictionary,
       ref int count,
       ref Eagle._Components.Public.Result error)
     {
