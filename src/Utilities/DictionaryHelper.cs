@@ -42,9 +42,8 @@ namespace Utilities
         error = t.lc(g.ha(2243));
         return f.gy(808) != 0;
       }
-      // The cast lets an unconstrained TKey be null-checked; Dictionary throws on a null key, so it
-      // is rejected here first.
-      if ((object) key == null)
+      // Dictionary throws on a null key, so it is rejected here first.
+      if (key == null)
       {
         value = default(TValue);
         error = t.lc(g.ha(2357));
@@ -71,7 +70,7 @@ namespace Utilities
         error = t.lc(g.ha(2243));
         return f.gy(824) != 0;
       }
-      if ((object) key == null)
+      if (key == null)
       {
         error = t.lc(g.ha(2357));
         return f.gy(828) != 0;
@@ -113,7 +112,7 @@ namespace Utilities
         error = t.lc(g.ha(2243));
         return f.gy(852) != 0;
       }
-      if ((object) key == null)
+      if (key == null)
       {
         error = t.lc(g.ha(2357));
         return f.gy(856) != 0;

@@ -305,7 +305,7 @@ namespace Canon.Eos.Framework.Threading
 			}
 		}
 
-		private static readonly nuint EventPollTimerId = (nuint)1;
+		private static readonly nuint EventPollTimerId = 1;
 
 		private static void PollEvents()
 		{
