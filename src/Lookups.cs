@@ -1,25 +1,25 @@
 using Eagle._Components.Public;
 
-internal static class t
+internal static class ResultFactory
 {
-  internal static Result lc(string value)
+  internal static Result FromString(string value)
   {
     return new Result(value);
   }
 }
 
 // The hidden strings are not part of this library: each one is named by its number alone.
-internal static class g
+internal static class HiddenStrings
 {
-  internal static string ha(int id)
+  internal static string Get(int id)
   {
     return "#" + id;
   }
 }
 
-internal static class f
+internal static class HiddenNumbers
 {
-  internal static int gy(int id)
+  internal static int Get(int id)
   {
     switch (id)
     {

@@ -13,21 +13,21 @@ namespace Utilities
       if (dictionary == null)
       {
         keys = null;
-        error = t.lc(g.ha(2243));
-        return f.gy(796) != 0;
+        error = ResultFactory.FromString(HiddenStrings.Get(2243));
+        return HiddenNumbers.Get(796) != 0;
       }
       Dictionary<TKey, TValue>.KeyCollection keyCollection = dictionary.Keys;
       if (keyCollection == null)
       {
         keys = null;
-        error = t.lc(g.ha(2280));
-        return f.gy(800) != 0;
+        error = ResultFactory.FromString(HiddenStrings.Get(2280));
+        return HiddenNumbers.Get(800) != 0;
       }
       // Pre-sizing to Count avoids regrowth, and the list is a copy, so later changes to the
       // dictionary do not affect it.
       keys = new List<TKey>(keyCollection.Count);
       keys.AddRange(keyCollection);
-      return f.gy(804) != 0;
+      return HiddenNumbers.Get(804) != 0;
     }
 
     public static bool GetValue(
@@ -39,22 +39,22 @@ namespace Utilities
       if (dictionary == null)
       {
         value = default(TValue);
-        error = t.lc(g.ha(2243));
-        return f.gy(808) != 0;
+        error = ResultFactory.FromString(HiddenStrings.Get(2243));
+        return HiddenNumbers.Get(808) != 0;
       }
       // Dictionary throws on a null key, so it is rejected here first.
       if (key == null)
       {
         value = default(TValue);
-        error = t.lc(g.ha(2357));
-        return f.gy(812) != 0;
+        error = ResultFactory.FromString(HiddenStrings.Get(2357));
+        return HiddenNumbers.Get(812) != 0;
       }
       // TryGetValue sets value to default(TValue) when the key is absent, so value is assigned on
       // every path.
       if (dictionary.TryGetValue(key, out value))
-        return f.gy(816) != 0;
-      error = t.lc(g.ha(2380));
-      return f.gy(820) != 0;
+        return HiddenNumbers.Get(816) != 0;
+      error = ResultFactory.FromString(HiddenStrings.Get(2380));
+      return HiddenNumbers.Get(820) != 0;
     }
 
     public static bool SetValue(
@@ -67,13 +67,13 @@ namespace Utilities
     {
       if (dictionary == null)
       {
-        error = t.lc(g.ha(2243));
-        return f.gy(824) != 0;
+        error = ResultFactory.FromString(HiddenStrings.Get(2243));
+        return HiddenNumbers.Get(824) != 0;
       }
       if (key == null)
       {
-        error = t.lc(g.ha(2357));
-        return f.gy(828) != 0;
+        error = ResultFactory.FromString(HiddenStrings.Get(2357));
+        return HiddenNumbers.Get(828) != 0;
       }
       // Add throws on a duplicate key, so existence is checked once up front.
       bool exists = dictionary.ContainsKey(key);
@@ -81,25 +81,25 @@ namespace Utilities
       {
         // An existing key leaves both the entry and added unchanged.
         if (exists)
-          error = t.lc(g.ha(2411));
+          error = ResultFactory.FromString(HiddenStrings.Get(2411));
         else
         {
           dictionary.Add(key, value);
-          added = f.gy(832) != 0;
+          added = HiddenNumbers.Get(832) != 0;
         }
-        return (exists ? 1 : 0) == f.gy(836);
+        return (exists ? 1 : 0) == HiddenNumbers.Get(836);
       }
       if (exists)
       {
         dictionary[key] = value;
-        added = f.gy(840) != 0;
+        added = HiddenNumbers.Get(840) != 0;
       }
       else
       {
         dictionary.Add(key, value);
-        added = f.gy(844) != 0;
+        added = HiddenNumbers.Get(844) != 0;
       }
-      return f.gy(848) != 0;
+      return HiddenNumbers.Get(848) != 0;
     }
 
     public static bool RemoveKey(
@@ -109,18 +109,18 @@ namespace Utilities
     {
       if (dictionary == null)
       {
-        error = t.lc(g.ha(2243));
-        return f.gy(852) != 0;
+        error = ResultFactory.FromString(HiddenStrings.Get(2243));
+        return HiddenNumbers.Get(852) != 0;
       }
       if (key == null)
       {
-        error = t.lc(g.ha(2357));
-        return f.gy(856) != 0;
+        error = ResultFactory.FromString(HiddenStrings.Get(2357));
+        return HiddenNumbers.Get(856) != 0;
       }
       if (dictionary.Remove(key))
-        return f.gy(860) != 0;
-      error = t.lc(g.ha(2380));
-      return f.gy(864) != 0;
+        return HiddenNumbers.Get(860) != 0;
+      error = ResultFactory.FromString(HiddenStrings.Get(2380));
+      return HiddenNumbers.Get(864) != 0;
     }
 
     public static bool ClearAll(
@@ -130,13 +130,13 @@ namespace Utilities
     {
       if (dictionary == null)
       {
-        error = t.lc(g.ha(2243));
-        return f.gy(868) != 0;
+        error = ResultFactory.FromString(HiddenStrings.Get(2243));
+        return HiddenNumbers.Get(868) != 0;
       }
       // Read before Clear, which resets Count to zero; an empty table yields 0.
       count = dictionary.Count;
       dictionary.Clear();
-      return f.gy(872) != 0;
+      return HiddenNumbers.Get(872) != 0;
     }
   }
 }
