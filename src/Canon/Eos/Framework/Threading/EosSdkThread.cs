@@ -72,8 +72,7 @@ namespace Canon.Eos.Framework.Threading
 
 			if (!PostThreadMessageW(_nativeThreadId, WM_APP_RUN, IntPtr.Zero, IntPtr.Zero))
 			{
-				int err = Marshal.GetLastWin32Error();
-				Trace($"PostThreadMessage düştü (Win32 {err}) — iş çağıranın thread'inde koşuyor");
+				Trace($"PostThreadMessage düştü (Win32 {Marshal.GetLastWin32Error()}) — iş çağıranın thread'inde koşuyor");
 				RunItemInline(item);
 			}
 			else
